@@ -50,13 +50,15 @@ namespace SedonaUpdater
                 tcpSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IAsyncResult result = tcpSocket.BeginConnect(IPAddress.Parse(ip), (int)port, null, null);
                 // Waits at most 3 s for the connect. On timeout it throws an ApplicationException,
-                // which is not an IOException, so it passes the catch below to the caller.
+                // and EndConnect a SocketException when the connect was refused; neither is an
+                // IOException, so both pass the catch below to the caller.
                 bool success = result.AsyncWaitHandle.WaitOne(3000, true);
                 if (!success)
                 {
                     tcpSocket.Close();
                     throw new ApplicationException("Could not Connect");
                 }
+                tcpSocket.EndConnect(result);
                 // set socket send and receive timeouts to 1 second
                 tcpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 1000);
                 // A reply slower than 1 s makes Receive throw, and WriteData turns that into null.
