@@ -25,8 +25,8 @@ namespace SedonaUpdater
         /// </summary>
         private ushort tr_id = 0;
         /// <summary>
-        /// SendFc3 fills this by copying four single reply bytes into it. IsFirmwareProperlyUpdated
-        /// reads only the first.
+        /// SendFc3 fills this with the registers read. IsFirmwareProperlyUpdated reads only the
+        /// first.
         /// </summary>
         private short[] values = new short[4];
         private Version deviceFirmwareVersion;
@@ -170,6 +170,7 @@ namespace SedonaUpdater
                     else
                     {
                         wasCancelled = true;
+                        mBusTcpMaster.disconnect();
                         return false;
                     }
                 }
@@ -185,6 +186,8 @@ namespace SedonaUpdater
             else
             {
                 MessageBox.Show("Could not open file", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                mBusTcpMaster.disconnect();
+                return false;
             }
             mBusTcpMaster.disconnect();
             return true;
@@ -192,7 +195,8 @@ namespace SedonaUpdater
 
         /// <summary>
         /// Runs on the worker thread. The order is firmware, then app.sab, then kits.scode, then
-        /// one reload or reboot. An early return skips that restart step.
+        /// one reload or reboot and the read-back check. An early return skips both, so the
+        /// update counts as failed.
         /// </summary>
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -228,6 +232,8 @@ namespace SedonaUpdater
                         lbl_Uploading.Text = "Uploading kits.scode.";
                     }));
                 }
+                else
+                    return;
                 kitsScodeOperationStatus = uploadFile(up.kitsScodePath, "kits.scode");
                 if (!kitsScodeOperationStatus)
                     return;
@@ -243,6 +249,7 @@ namespace SedonaUpdater
                 // cast throws if that changes.
                 Form1 f = (Form1)Application.OpenForms[0];
                 f.DoReloadFirmware(true);
+                isProperlyRestarted = IsFirmwareProperlyUpdated();
             }
             else if (!up.sendFirmware && up.sendAppAndKits && appSabOperationStatus && kitsScodeOperationStatus)
             {
@@ -252,6 +259,7 @@ namespace SedonaUpdater
                 }));
                 Form1 f = (Form1)Application.OpenForms[0];
                 f.DoRebootDevice(true);
+                isProperlyRestarted = IsFirmwareProperlyUpdated();
             }
             else if (!(firmwareOperationStatus && appSabOperationStatus) || !kitsScodeOperationStatus)
             {
@@ -269,10 +277,6 @@ namespace SedonaUpdater
             {
                 progressBar1.Value = progressBar1.Maximum;
             }
-
-            // The read-back check runs whatever the upload outcome was. Success needs both a
-            // matching version and no cancel.
-            if (IsFirmwareProperlyUpdated() && !wasCancelled) isProperlyRestarted = true;
 
             ShowLastPage();
         }
@@ -314,8 +318,8 @@ namespace SedonaUpdater
         }
 
         /// <summary>
-        /// Reconnects after the restart and compares the version the device reports with
-        /// firmwareForHardware.
+        /// Runs on the worker thread after the restart: reconnects and compares the version the
+        /// device reports with firmwareForHardware.
         /// </summary>
         private bool IsFirmwareProperlyUpdated()
         {
@@ -351,11 +355,12 @@ namespace SedonaUpdater
                 operationStatus = mBusTcpMaster.SendFc3(tr_id++, address, 0, 2, ref values);
                 Thread.Sleep(100);
             }
+            mBusTcpMaster.disconnect();
 
-            // The first reply byte holds the version times ten, so 23 becomes "2.3". In locales
-            // with a decimal comma, ToString gives "2,3", which Version cannot parse, hence the
-            // Replace.
-            deviceFirmwareVersion = new Version(((values[0] / 10.0f).ToString("0.0")).Replace(",", "."));
+            // The high byte of register 0 holds the version times ten, so 23 becomes "2.3". In
+            // locales with a decimal comma, ToString gives "2,3", which Version cannot parse, hence
+            // the Replace.
+            deviceFirmwareVersion = new Version((((byte)(values[0] >> 8) / 10.0f).ToString("0.0")).Replace(",", "."));
             // Version equality also compares build and revision, so this only matches a two-part
             // firmwareForHardware such as 2.3.
             if (deviceFirmwareVersion == firmwareForHardware)

@@ -39,12 +39,12 @@ namespace SedonaUpdater
             {
                 IPAddress x;
 
-                // A host name is resolved and its first listed address is used. The socket below
+                // A host name is resolved and its first IPv4 address is used, as the socket below
                 // is IPv4 only.
                 if (!IPAddress.TryParse(ip, out x))
                 {
                     IPHostEntry all = Dns.GetHostEntry(ip);
-                    ip = all.AddressList[0].ToString();
+                    ip = Array.Find(all.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
                 }
 
                 tcpSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -95,9 +95,8 @@ namespace SedonaUpdater
                         tcpSocket.Shutdown(SocketShutdown.Both);
                     }
                     catch { }//nothing to do; throws exception if connection lost
-
-                    tcpSocket.Close();
                 }
+                tcpSocket.Close();
                 tcpSocket = null;
             }
         }
@@ -136,9 +135,15 @@ namespace SedonaUpdater
                     tcpSocket.Send(data, 0, data.Length, SocketFlags.None);
                     // Reply layout: bytes 0-5 are the header, 6 the unit, 7 the function code, 8
                     // the byte count, and data starts at 9.
-                    int bytes = tcpSocket.Receive(tcpBuffer, 0, tcpBuffer.Length, SocketFlags.None);
-                    if (bytes == 0)
-                        return null; //error: closed connection
+                    // A reply with another transaction id answers an earlier request after its
+                    // timeout: it is passed over and the next reply read.
+                    int bytes;
+                    do
+                    {
+                        bytes = tcpSocket.Receive(tcpBuffer, 0, tcpBuffer.Length, SocketFlags.None);
+                        if (bytes == 0)
+                            return null; //error: closed connection
+                    } while (tcpBuffer[0] != data[0] || tcpBuffer[1] != data[1]);
 
                     byte unit = tcpBuffer[6];
                     byte fc = tcpBuffer[7];
@@ -327,12 +332,9 @@ namespace SedonaUpdater
 
             modbusRcv = WriteData(toSlave);
             if (modbusRcv == null) return false;
-            // The four raw data bytes are copied one per entry, not paired into 16-bit registers.
-            // With registers = 2, a standard reply carries exactly four.
-            values[0] = modbusRcv[0];
-            values[1] = modbusRcv[1];
-            values[2] = modbusRcv[2];
-            values[3] = modbusRcv[3];
+            // Each register is two data bytes, high byte first.
+            for (int i = 0; i < registers; i++)
+                values[i] = (short)((modbusRcv[2 * i] << 8) | modbusRcv[2 * i + 1]);
             return true;
         }
     }

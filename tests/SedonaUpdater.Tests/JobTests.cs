@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DeviceStub;
 using Xunit;
@@ -73,7 +76,7 @@ namespace SedonaUpdater.Tests
         private T OpenForm<T>(Func<T, bool> match = null) where T : Form
         {
             T form = null;
-            WaitUntil(() => (form = (T)main.Invoke(new Func<T>(() => Application.OpenForms.OfType<T>().FirstOrDefault(match ?? (f => true))))) != null);
+            WaitUntil(() => (form = (T)ui.Invoke(new Func<T>(() => Application.OpenForms.OfType<T>().FirstOrDefault(match ?? (f => true))))) != null);
             return form;
         }
 
@@ -142,7 +145,14 @@ namespace SedonaUpdater.Tests
                 Click(installer, "btn_Next", "btn_Cancel");
             else
                 Click(installer, "btn_Next");
-            WaitUntil(() => (bool)installer.Invoke(new Func<bool>(() => Find<Panel>(installer, "panel3").Visible)));
+            // The window must answer throughout, the read-back check included.
+            WaitUntil(() =>
+            {
+                DateTime asked = DateTime.Now;
+                bool shown = (bool)installer.Invoke(new Func<bool>(() => Find<Panel>(installer, "panel3").Visible));
+                Assert.True(DateTime.Now - asked < TimeSpan.FromSeconds(2), "the window froze");
+                return shown;
+            });
             string text = (string)installer.Invoke(new Func<string>(() => Find<Label>(installer, "lbl_ThirdPage").Text));
             Click(installer, "btn_ClosePg3");
             WaitUntil(() => (bool)main.Invoke(new Func<bool>(() => Application.OpenForms.Count == 1)));
@@ -194,6 +204,19 @@ namespace SedonaUpdater.Tests
             Assert.Equal(1u, device.Regfiles[0]);
             Assert.DoesNotContain("reset, restarting", device.Log);
             Assert.StartsWith("Firmware successfully uploaded to 2.3 version.", text);
+        }
+
+        [Fact]
+        public async Task AMissingAppSabFailsAndStopsTheUpdate()
+        {
+            string firmware = WriteFile("new.bin", 300);
+            string kitsScode = WriteFile("my.scode", 20);
+            Task<string> update = Task.Run(() => Update("2.3", firmware, Path.Combine(folder, "missing.sab"), kitsScode));
+            Form message = OpenForm<Form>(f => f.Text == "Error");
+            message.Invoke(new Action(message.Close));
+            Assert.Equal("Uploading failed.", await update);
+            Assert.False(File.Exists(Path.Combine(folder, "device", "kits.scode")));
+            Assert.False(device.Regfiles.ContainsKey(0));
         }
 
         [Fact]
@@ -279,6 +302,45 @@ namespace SedonaUpdater.Tests
             Assert.False(master.FC_SFAR_CMD_WriteFile(1, 1, 0, 1, new byte[1]));
             Assert.Null(master.FC_SFAR_CMD_CloseFile(2, 1));
             master.disconnect();
+        }
+
+        [Fact]
+        public void ReadingOneRegisterGivesItWhole()
+        {
+            ModbusTCPMaster master = new ModbusTCPMaster("127.0.0.1", (ushort)device.Port);
+            short[] values = new short[1];
+            Assert.True(master.SendFc3(1, 1, 0, 1, ref values));
+            Assert.Equal(23 << 8, values[0]);
+            master.disconnect();
+        }
+
+        [Fact]
+        public void AReplyAfterTheTimeoutIsNotTakenForTheNextRequest()
+        {
+            // A device that answers its first read after 1.5 s, past the client's 1 s timeout.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    for (byte value = 1; value <= 2; value++)
+                    {
+                        byte[] request = new BinaryReader(stream).ReadBytes(12);
+                        Thread.Sleep(value == 1 ? 1500 : 100);
+                        stream.Write(new byte[] { request[0], request[1], 0, 0, 0, 7, 1, 3, 4, 0, value, 0, 0 }, 0, 13);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            ModbusTCPMaster master = new ModbusTCPMaster("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port);
+            short[] values = new short[2];
+            Assert.False(master.SendFc3(1, 1, 0, 2, ref values));
+            Thread.Sleep(1000);
+            Assert.True(master.SendFc3(2, 1, 0, 2, ref values));
+            Assert.Equal(2, values[0]);
+            master.disconnect();
+            listener.Stop();
         }
     }
 }
