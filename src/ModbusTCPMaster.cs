@@ -37,14 +37,14 @@ namespace SedonaUpdater
         {
             try
             {
-                IPAddress x;
+                IPAddress parsedAddress;
 
                 // A host name is resolved and its first IPv4 address is used, as the socket below
                 // is IPv4 only.
-                if (!IPAddress.TryParse(ip, out x))
+                if (!IPAddress.TryParse(ip, out parsedAddress))
                 {
-                    IPHostEntry all = Dns.GetHostEntry(ip);
-                    ip = Array.Find(all.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
+                    IPHostEntry hostEntry = Dns.GetHostEntry(ip);
+                    ip = Array.Find(hostEntry.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
                 }
 
                 tcpSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -266,15 +266,15 @@ namespace SedonaUpdater
 
         public byte[] FC_SFAR_CMD_CloseFile(ushort id, byte unit)
         {
-            byte[] FcOpenFile = new byte[9];
+            byte[] FcCloseFile = new byte[9];
             byte[] byteId = BitConverter.GetBytes(id);
-            FcOpenFile[0] = byteId[1]; FcOpenFile[1] = byteId[0]; //transaction identifier
-            byte[] byteLength = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(FcOpenFile.Length - 6)));
-            FcOpenFile[4] = byteLength[0]; FcOpenFile[5] = byteLength[1]; //length = nr. of bytes till end
-            FcOpenFile[6] = unit; //slave address
-            FcOpenFile[7] = 0x64; //func code, custom
-            FcOpenFile[8] = 0x05; //CMD_CLOSE_FILE
-            byte[] received = WriteData(FcOpenFile); //received = null in case of error
+            FcCloseFile[0] = byteId[1]; FcCloseFile[1] = byteId[0]; //transaction identifier
+            byte[] byteLength = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(FcCloseFile.Length - 6)));
+            FcCloseFile[4] = byteLength[0]; FcCloseFile[5] = byteLength[1]; //length = nr. of bytes till end
+            FcCloseFile[6] = unit; //slave address
+            FcCloseFile[7] = 0x64; //func code, custom
+            FcCloseFile[8] = 0x05; //CMD_CLOSE_FILE
+            byte[] received = WriteData(FcCloseFile); //received = null in case of error
             return received;
         }
 
