@@ -48,7 +48,7 @@ namespace SedonaUpdater
                 }
 
                 tcpSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                IAsyncResult result = tcpSocket.BeginConnect(IPAddress.Parse(ip), (int)port, null, null);
+                IAsyncResult result = tcpSocket.BeginConnect(IPAddress.Parse(ip), port, null, null);
                 // Waits at most 3 s for the connect. On timeout it throws an ApplicationException,
                 // and EndConnect a SocketException when the connect was refused; neither is an
                 // IOException, so both pass the catch below to the caller.
@@ -145,7 +145,6 @@ namespace SedonaUpdater
                             return null; //error: closed connection
                     } while (tcpBuffer[0] != data[0] || tcpBuffer[1] != data[1]);
 
-                    byte unit = tcpBuffer[6];
                     byte fc = tcpBuffer[7];
 
                     // A set high bit marks a Modbus exception reply.
@@ -155,7 +154,7 @@ namespace SedonaUpdater
                     byte[] payload;
                     // 100 is 0x64, the custom function code every FC_SFAR request uses. Their
                     // replies take this branch and yield a single-byte payload.
-                    if (tcpBuffer[7] == 100 || tcpBuffer[7] == 101) //device responded with ERR
+                    if (fc == 100 || fc == 101) //device responded with ERR
                     {
                         payload = new byte[1];
                         payload[0] = tcpBuffer[8]; //length of ERR msg
@@ -313,7 +312,7 @@ namespace SedonaUpdater
         public bool SendFc3(ushort id, byte address, ushort start, ushort registers, ref short[] values)
         {
             byte[] toSlave = new byte[12];
-            byte[] modbusRcv = new byte[1 + 2 * registers];
+            byte[] modbusRcv;
 
             //0,1 - TRANSACTION INDENTIFIER - 2 Bytes	
             toSlave[0] = (byte)(id >> 8);
