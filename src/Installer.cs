@@ -99,10 +99,10 @@ namespace SedonaUpdater
         }
 
         /// <summary>
-        /// Sends one local file to the device under firmwareName: open, write in 128-byte chunks,
+        /// Sends one local file to the device under fileName: open, write in 128-byte chunks,
         /// then close. Each call opens its own connection.
         /// </summary>
-        private bool uploadFile(string firmwareToUpload, string firmwareName)
+        private bool uploadFile(string fileToUpload, string fileName)
         {
             ModbusTCPMaster mBusTcpMaster;
             try
@@ -114,19 +114,19 @@ namespace SedonaUpdater
                 return false;
             }
 
-            if (File.Exists(firmwareToUpload))
+            if (File.Exists(fileToUpload))
             {
                 byte[] flash = null;
-                long firmwareLength = new FileInfo(firmwareToUpload).Length;
+                long firmwareLength = new FileInfo(fileToUpload).Length;
                 flash = new byte[firmwareLength];
-                System.Array.Copy(File.ReadAllBytes(firmwareToUpload), flash, firmwareLength);
+                System.Array.Copy(File.ReadAllBytes(fileToUpload), flash, firmwareLength);
 
                 byte[] data = new byte[128];
                 byte[] response;
 
                 // The open must succeed before any write. A null reply means the device did not
                 // accept it.
-                response = mBusTcpMaster.FC_SFAR_CMD_OpenFile(tr_id++, this.address, firmwareName, 10);
+                response = mBusTcpMaster.FC_SFAR_CMD_OpenFile(tr_id++, this.address, fileName, 10);
                 if (response == null)
                 {
                     mBusTcpMaster.disconnect();
