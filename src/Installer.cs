@@ -76,7 +76,7 @@ namespace SedonaUpdater
             {
                 lbl_FirstPage.Text = "It is strongly recommended to upload default app and kits \nalong with the new firmware.";
             }
-            else if (up.sendAppAndKits)
+            else
             {
                 lbl_FirstPage.Text = "It is strongly recommended to make a backup \nof your application by clicking \nSedona Tools -> Application Manager -> Get.";
             }
@@ -116,10 +116,7 @@ namespace SedonaUpdater
 
             if (File.Exists(fileToUpload))
             {
-                byte[] flash = null;
-                long firmwareLength = new FileInfo(fileToUpload).Length;
-                flash = new byte[firmwareLength];
-                System.Array.Copy(File.ReadAllBytes(fileToUpload), flash, firmwareLength);
+                byte[] flash = File.ReadAllBytes(fileToUpload);
 
                 byte[] data = new byte[128];
                 byte[] response;
@@ -179,7 +176,6 @@ namespace SedonaUpdater
                 mBusTcpMaster.disconnect();
                 if (response == null)
                 {
-                    mBusTcpMaster.disconnect();
                     return false;
                 }
             }
@@ -189,7 +185,6 @@ namespace SedonaUpdater
                 mBusTcpMaster.disconnect();
                 return false;
             }
-            mBusTcpMaster.disconnect();
             return true;
         }
 
