@@ -35,9 +35,6 @@ namespace SedonaUpdater
         private Button btn_Next;
         private Button btn_Close;
         private Panel panel1;
-        private TabPage tabPage2;
-        private TabPage tabPage1;
-        private TabControl tabControl1;
         private Panel panel2;
         private Label lbl_Uploading;
         private Button btn_Cancel;
